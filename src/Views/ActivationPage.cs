@@ -190,7 +190,7 @@ public class ActivationPage : Page, IBrandAware
         // The saved playlist wins; with none saved, a single playlist is picked, and several go to
         // the selection page.
         var pick = d.Playlists.FirstOrDefault(p => p.Id == Prefs.PlaylistId) ?? (d.Playlists.Count == 1 ? d.Playlists[0] : null);
-        if (pick is null) { Ui.Main.Replace(new PlaylistsPage(selecting: true)); return; }
+        if (pick is null) { Ui.Main.Replace(new PlaylistsPage(first: true)); return; }
         Repo.Select(pick);
         Ui.Main.Replace(new HomePage());
     }

@@ -11,7 +11,7 @@ namespace ObdaRix.Views
         readonly Channel _ch;
         readonly ListBox _days = new(); readonly ListBox _progs = new();
         readonly ProgressBar _progress = Ui.Spinner();
-        readonly TextBlock _empty = Ui.Txt("", 18, weight: FontWeight.Normal, color: Ui.Grey, center: true);
+        readonly TextBlock _empty = Ui.Txt("", 18, weight: FontWeight.Normal, color: Ui.Grey);
         List<Programme> _all = new();
 
         public CatchupPage(Channel ch)
@@ -114,7 +114,7 @@ namespace ObdaRix.Views
             // time-shift URL.
             if (p.IsNow(now)) { url = _ch.Url; title = _ch.Name; }
             else { url = clientObj.TimeshiftUrl(_ch, p); title = _ch.Name + " – " + p.Title; }
-            Ui.Main.Push(new PlayerPage(new() { new PlayItem(title, url, Section.Live, subtitle: $"{p.Start:dd.MM} {Fmt.Time(p.Start)} – {Fmt.Time(p.End)}") }));
+            Ui.Main.Push(new PlayerPage(new() { new PlayItem(title, url, Section.Live, Subtitle: $"{p.Start:dd.MM} {Fmt.Time(p.Start)} – {Fmt.Time(p.End)}") }, 0, p.IsNow(now)));
         }
     }
 }

@@ -16,3 +16,20 @@ public abstract class Page : UserControl
     /// <summary>Handle Back; return false to consume the event.</summary>
     public virtual bool OnBack() => true;
 }
+
+/// <summary>Strona złożona z przycisków: strzałki przesuwają fokus w kolejności Tab.</summary>
+public abstract class ButtonPage : Page
+{
+    public override bool OnKey(KeyEventArgs e)
+    {
+        var dir = e.Key switch
+        {
+            Key.Left or Key.Up => NavigationDirection.Previous,
+            Key.Right or Key.Down => NavigationDirection.Next,
+            _ => (NavigationDirection?)null
+        };
+        if (dir is null || TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() is not IInputElement f) return false;
+        KeyboardNavigationHandler.GetNext(f, dir.Value)?.Focus(NavigationMethod.Directional);
+        return true;
+    }
+}

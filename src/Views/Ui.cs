@@ -80,7 +80,7 @@ public static class Ui
     }
 
     public static Button IconBtn(string icon, Action onClick, string tip, double size = 26) =>
-        new()
+        new Button
         {
             Content = Icon(icon, size),
             Padding = new Thickness(8),

@@ -26,7 +26,7 @@ public class VodPage : Page
     private readonly ItemsControl _grid = new();
     private readonly ScrollViewer _scroll;
     private readonly ProgressBar _progress = Ui.Spinner();
-    private readonly TextBlock _empty = Ui.Txt("", 18, weight: FontWeight.Normal, color: Ui.Grey, center: true);
+    private readonly TextBlock _empty = Ui.Txt("", 18, weight: FontWeight.Normal, color: Ui.Grey);
     private readonly HashSet<string> _unlocked = new();
     /// <summary>
     /// Static, so the last opened category per section survives new page instances.
