@@ -12,7 +12,7 @@ public class PanelTests
     [AvaloniaFact]
     public async Task Activation_shows_mac_key_and_refused_status()
     {
-        var w = T.Window();
+        var w = await T.Window();
         await T.Until(() => T.Texts(w).Contains("Status: inactive"));
         var d = Repo.Device!;
         Assert.Matches("^[0-9A-F]{6}$", d.Key);
@@ -29,7 +29,7 @@ public class PanelTests
     {
         await PanelApi.Sync();
         using var _ = T.Panel("http://localhost:9");
-        var w = T.Window();
+        var w = await T.Window();
         await T.Until(() => T.Texts(w).Any(t => t.StartsWith("Brak połączenia z panelem")));
         Assert.Contains("Status: inactive", T.Texts(w));
         Assert.Equal("inactive", Repo.Device!.Status);
@@ -79,7 +79,7 @@ public class PanelTests
         Prefs.LastSync = null;
         Prefs.PlaylistId = saved;
         using var _ = T.Panel("http://localhost:9");
-        var w = T.Window();
+        var w = await T.Window();
         await T.Until(() => T.Texts(w).Any(t => t.StartsWith("Brak połączenia")));
         Repo.Device = d;
         T.Click(w, "Przejdź dalej");
@@ -91,7 +91,7 @@ public class PanelTests
     public async Task Playlists_show_expiry_and_enter_selects()
     {
         Repo.Device = await T.Active();
-        var w = T.Window();
+        var w = await T.Window();
         var page = new PlaylistsPage(true);
         w.Replace(page);
         var until = Fmt.Date(DateTime.Today.AddDays(90));
@@ -108,7 +108,7 @@ public class PanelTests
     public async Task Account_screen_shows_expiry_and_connections()
     {
         await T.Select(0);
-        var w = T.Window();
+        var w = await T.Window();
         w.Push(new ActivationPage(true));
         await T.Until(() => T.Texts(w).Any(t => t.Contains("Połączenia: 0 / 2")));
         Assert.Contains(T.Texts(w), t => t.Contains("Ważna do: " + Fmt.Date(DateTime.Today.AddDays(90))));

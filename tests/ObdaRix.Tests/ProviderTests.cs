@@ -19,7 +19,7 @@ public class ProviderTests
     public async Task Live_lists_categories_hides_adult_searches_and_shows_epg(int playlist)
     {
         await T.Select(playlist);
-        var w = T.Window();
+        var w = await T.Window();
         var page = new LivePage();
         w.Push(page);
         var lists = T.All<ListBox>(page);
@@ -45,7 +45,7 @@ public class ProviderTests
         if (!Repo.ToggleLock(Section.Live, sport.Id)) Repo.ToggleLock(Section.Live, sport.Id);
         try
         {
-            var w = T.Window();
+            var w = await T.Window();
             var page = new LivePage();
             w.Push(page);
             var lists = T.All<ListBox>(page);
@@ -68,7 +68,7 @@ public class ProviderTests
         await T.Select(0);
         await Repo.LoadLive();
         var ch = Repo.Live.First(c => c.Archive);
-        var w = T.Window();
+        var w = await T.Window();
         var page = new CatchupPage(ch);
         w.Push(page);
         var lists = T.All<ListBox>(page);
@@ -87,7 +87,7 @@ public class ProviderTests
     public async Task Movies_show_categories_posters_and_detail()
     {
         await T.Select(0);
-        var w = T.Window();
+        var w = await T.Window();
         var page = new VodPage(false);
         w.Push(page);
         var cats = T.All<ListBox>(page)[0];
@@ -114,7 +114,7 @@ public class ProviderTests
         await T.Select(playlist);
         await Repo.LoadSeries();
         var s = Repo.SeriesList.Single(x => x.Name == "Szpital Miejski");
-        var w = T.Window();
+        var w = await T.Window();
         var page = new DetailPage(s, true);
         w.Push(page);
         await T.Until(() => T.Find(page, "Sezon 2") != null);

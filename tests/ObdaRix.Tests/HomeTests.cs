@@ -1,0 +1,155 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using ObdaRix.Core;
+using ObdaRix.Views;
+using Xunit;
+
+namespace ObdaRix.Tests;
+
+public class HomeTests
+{
+    [AvaloniaFact]
+    public async Task Home_shows_notices_reminder_update_offer_and_opens_each_screen()
+    {
+        var w = await T.Window();
+        var d = Repo.Device = await T.Active(DateTime.Today.AddDays(3).ToString("yyyy-MM-dd"));
+        Repo.Select(d.Playlists[0]);
+        // The offer is made once per run; an earlier test may have had it.
+        typeof(HomePage).GetField("_updateOffered", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
+        w.Reset(new HomePage());
+        Assert.Contains("Witamy w ObdaRix", T.Texts(w));
+        Assert.Contains(T.Texts(w), t => t.StartsWith("Ważność urządzenia kończy się " + Fmt.Date(DateTime.Today.AddDays(3))));
+        // The stub offers a newer build once.
+        var offer = await T.Dialog("Aktualizacja");
+        T.Click(offer, "Później");
+        foreach (var (tile, page) in new[] { ("Telewizja", typeof(LivePage)), ("Filmy", typeof(VodPage)), ("Seriale", typeof(VodPage)),
+                     ("Playlisty", typeof(PlaylistsPage)), ("Konto", typeof(ActivationPage)), ("Ustawienia", typeof(SettingsPage)) })
+        {
+            T.Click(w.Current!, tile);
+            Assert.IsType(page, w.Current);
+            w.Back();
+            Assert.IsType<HomePage>(w.Current);
+        }
+        w.Reset(new HomePage());
+        Assert.DoesNotContain(w.OwnedWindows, x => x.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_are_saved_kept_after_restart_and_take_effect()
+    {
+        await T.Select(0);
+        var w = await T.Window();
+        var page = new SettingsPage();
+        w.Push(page);
+        // Full screen is left alone: the headless window does not settle in it.
+        var boxes = T.All<CheckBox>(page)[..6];
+        foreach (var b in boxes) b.IsChecked = !b.IsChecked;
+        T.All<RadioButton>(page)[1].IsChecked = true;
+        try
+        {
+            T.Click(page, "Zapisz");
+            Prefs.Flush();
+            Prefs.Init();
+            Assert.Equal([false, false, true, false, true, false],
+                [Prefs.Time24h, Prefs.AutoLockAdult, Prefs.HideLocked, Prefs.HwDecode, Prefs.LargeBuffer, Prefs.AutoplayNext]);
+            Assert.Equal("1:05 PM", Fmt.Time(new DateTime(2026, 1, 1, 13, 5, 0)));
+            await Repo.LoadLive();
+            Assert.EndsWith("/live/demo/demo123/101.m3u8", Repo.Live[0].Url);
+        }
+        finally
+        {
+            foreach (var b in boxes) b.IsChecked = !b.IsChecked;
+            T.All<RadioButton>(page)[0].IsChecked = true;
+            T.Click(page, "Zapisz");
+        }
+        Assert.True(Prefs.Time24h);
+        Assert.Equal("ts", Prefs.LiveFormat);
+    }
+
+    [AvaloniaFact]
+    public async Task Hidden_locked_categories_leave_the_list()
+    {
+        await T.Select(0);
+        Prefs.HideLocked = true;
+        try
+        {
+            var w = await T.Window();
+            var page = new LivePage();
+            w.Push(page);
+            var cats = T.All<ListBox>(page)[0];
+            await T.Until(() => cats.ItemCount > 0);
+            Assert.DoesNotContain((List<Category>)cats.ItemsSource!, c => c.Name == "XXX Dorośli");
+        }
+        finally { Prefs.HideLocked = false; }
+    }
+
+    [AvaloniaFact]
+    public async Task Pin_change_asks_the_current_pin_first()
+    {
+        var w = await T.Window();
+        var page = new SettingsPage();
+        w.Push(page);
+        var old = Prefs.Pin;
+        T.Click(page, "Zmień PIN");
+        await T.Answer("Podaj PIN rodzicielski", old + "9");
+        Assert.DoesNotContain(w.OwnedWindows, x => x.IsVisible);
+        T.Click(page, "Zmień PIN");
+        await T.Answer("Podaj PIN rodzicielski", old);
+        await T.Answer("Nowy PIN", "4321");
+        Assert.Equal("4321", Prefs.Pin);
+        Prefs.Pin = old;
+    }
+
+    [AvaloniaFact]
+    public async Task Clear_history_after_confirmation()
+    {
+        await T.Select(0);
+        Repo.AddRecent(Section.Vod, "201");
+        Prefs.SetPosition("vod_201", 5000);
+        var w = await T.Window();
+        var page = new SettingsPage();
+        w.Push(page);
+        T.Click(page, "Wyczyść historię");
+        T.Click(await T.Dialog("Historia"), "Tak");
+        Assert.Empty(Repo.Recent(Section.Vod));
+        Assert.Equal(0, Prefs.Position("vod_201"));
+    }
+
+    [AvaloniaTheory]
+    [InlineData(false, false)]
+    [InlineData(true, true)]
+    public async Task Failed_forced_update_closes_the_app_only_after_a_sync(bool manual, bool stays)
+    {
+        var w = await T.Window();
+        var closed = false;
+        w.Closed += (_, _) => closed = true;
+        // The portal page is no installer, so the download is refused.
+        var run = UpdateFlow.Run(new UpdateInfo(999, "9.9", "", true, Config.PanelUrl + "/portal"), manual);
+        T.Click(await T.Dialog("Wymagana aktualizacja"), "OK");
+        var alert = await T.Dialog("Aktualizacja");
+        Assert.Contains("Pobrany plik nie jest instalatorem Windows.", T.Texts(alert).Single(t => t.StartsWith("Nie udało się")));
+        T.Click(alert, "OK");
+        await T.Until(() => run.IsCompleted);
+        Assert.Equal(stays, !closed);
+    }
+
+    [AvaloniaFact]
+    public async Task Update_offers_and_download()
+    {
+        var u = (await PanelApi.CheckUpdate())!;
+        Assert.True(Updater.Available(u));
+        var file = await Updater.Download(u, null, default);
+        Assert.Equal("MZ"u8.ToArray(), File.ReadAllBytes(file)[..2]);
+
+        Assert.False(Updater.Available(u with { VersionCode = Config.VersionCode }));
+        Assert.False(Updater.Available(u with { Url = "" }));
+        string Offer(int code, string url) =>
+            $"{{\"ok\":true,\"device\":{{}},\"update\":{{\"version_code\":{code},\"url\":\"{url}\"}}}}";
+        PanelApi.Parse(Offer(101, "http://h/setup.exe?t=1"));
+        Assert.NotNull(PanelApi.LatestUpdate);
+        PanelApi.Parse(Offer(101, "http://h/app.apk"));
+        Assert.Null(PanelApi.LatestUpdate);
+        PanelApi.Parse(Offer(0, "http://h/setup.exe"));
+        Assert.Null(PanelApi.LatestUpdate);
+    }
+}
