@@ -339,9 +339,10 @@ public class Server(string dataFile, int port)
             "poster" => ("240x360", "0x7a1020"), "backdrop" => ("1280x720", "0x203050"), "bg" => ("1280x720", "0x301018"),
             "brand" => ("400x120", "0xE30613"), "still" => ("240x135", "0x305030"), _ => ("84x56", "0x404040"),
         };
-        var text = Uri.UnescapeDataString(name).Replace("'", "").Replace(":", "");
+        // The background stays plain so it does not show through the pages.
+        var text = kind == "bg" ? "" : Uri.UnescapeDataString(name).Replace("'", "").Replace(":", "");
         return ["-f", "lavfi", "-i", $"color=c={color}:size={size}", "-frames:v", "1",
-            "-vf", $"drawtext=text='{text}':fontsize=h/6:fontcolor=white:x=(w-tw)/2:y=(h-th)/2", "-c:v", "png", "-f", "image2"];
+            "-vf", $"drawtext=text='{text}':fontsize=w/12:fontcolor=white:x=(w-tw)/2:y=(h-th)/2", "-c:v", "png", "-f", "image2"];
     }
 
     /// <summary>Runs ffmpeg once per output file; later requests get the stored file.</summary>
