@@ -51,6 +51,7 @@ public class Server(string dataFile, int port)
     {
         var res = ctx.Response;
         try { await Route(ctx.Request, res); }
+        catch (HttpListenerException) { /* the player closed the connection, e.g. to seek */ }
         catch (Exception e) { Console.Error.WriteLine(e); try { res.StatusCode = 500; } catch { } }
         finally { try { res.Close(); } catch { } }
     }

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ObdaRix.Tests;
 
-public class HomeTests
+public class HomeTests : UiTest
 {
     [AvaloniaFact]
     public async Task Home_shows_notices_reminder_update_offer_and_opens_each_screen()

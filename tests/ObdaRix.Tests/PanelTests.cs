@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ObdaRix.Tests;
 
-public class PanelTests
+public class PanelTests : UiTest
 {
     [AvaloniaFact]
     public async Task Activation_shows_mac_key_and_refused_status()

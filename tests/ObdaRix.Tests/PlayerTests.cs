@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ObdaRix.Tests;
 
-public class PlayerTests
+public class PlayerTests : UiTest
 {
     private static void Press(PlayerPage p, Key k) => p.OnKey(new KeyEventArgs { Key = k });
 
@@ -32,5 +32,24 @@ public class PlayerTests
         Assert.Equal(live[2].Url, Player.CurrentUrl);
         w.Back();
         Assert.Equal(live[2], PlayerPage.LastLiveChannel);
+    }
+
+    [AvaloniaTheory]
+    [InlineData(70_000, true)]
+    [InlineData(100_000, false)]
+    public async Task Closing_a_movie_saves_its_position_unless_nearly_finished(long start, bool kept)
+    {
+        await T.Select(0);
+        var v = (await Repo.LoadVod()).Single(x => x.Id == "201");
+        var w = await T.Window();
+        Prefs.SetPosition("vod_201", 0);
+        w.Push(new PlayerPage([new PlayItem(v.Name, v.Url, Section.Vod, null, v, null, "vod_201", "")], 0, false));
+        // Without a native window PlayIn gives up; the engine plays on its own.
+        await Task.Delay(2000);
+        Player.Play(v.Url, start);
+        await T.Until(() => Player.Mp!.Time > start && Player.Mp.Length > 0, 30000);
+        w.Back();
+        Assert.Equal(kept, Prefs.Position("vod_201") > start);
+        Assert.Equal(150_000, Prefs.Position("vod_201.dur"), 1000.0);
     }
 }

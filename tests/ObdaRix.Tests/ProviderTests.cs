@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ObdaRix.Tests;
 
-public class ProviderTests
+public class ProviderTests : UiTest
 {
     private static readonly string[] Titles = ["Wiadomości", "Pogoda", "Magazyn", "Film dokumentalny", "Sport na żywo", "Koncert"];
 
