@@ -34,6 +34,10 @@ public static class Updater
         return path;
     }
 
+    /// <summary>
+    /// The shell starts it on Windows; elsewhere the file is run directly, so a system that cannot
+    /// run it fails here instead of handing it to a file opener.
+    /// </summary>
     public static void RunInstaller(string path)
-        => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path, "/S /RUN") { UseShellExecute = true });
+        => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path, "/S /RUN") { UseShellExecute = OperatingSystem.IsWindows() });
 }

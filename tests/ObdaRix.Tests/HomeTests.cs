@@ -118,16 +118,17 @@ public class HomeTests : UiTest
     [AvaloniaTheory]
     [InlineData(false, false)]
     [InlineData(true, true)]
-    public async Task Failed_forced_update_closes_the_app_only_after_a_sync(bool manual, bool stays)
+    public async Task Forced_update_that_cannot_start_closes_the_app_only_after_a_sync(bool manual, bool stays)
     {
         var w = await T.Window();
         var closed = false;
         w.Closed += (_, _) => closed = true;
-        // The portal page is no installer, so the download is refused.
-        var run = UpdateFlow.Run(new UpdateInfo(999, "9.9", "", true, Config.PanelUrl + "/portal"), manual);
+        var u = (await PanelApi.CheckUpdate())! with { Force = true };
+        var run = UpdateFlow.Run(u, manual);
         T.Click(await T.Dialog("Wymagana aktualizacja"), "OK");
+        // The stub's file passes the MZ check, but this system cannot start it.
         var alert = await T.Dialog("Aktualizacja");
-        Assert.Contains("Pobrany plik nie jest instalatorem Windows.", T.Texts(alert).Single(t => t.StartsWith("Nie udało się")));
+        Assert.StartsWith("Nie udało się pobrać aktualizacji: ", T.Texts(alert)[1]);
         T.Click(alert, "OK");
         await T.Until(() => run.IsCompleted);
         Assert.Equal(stays, !closed);
@@ -140,6 +141,9 @@ public class HomeTests : UiTest
         Assert.True(Updater.Available(u));
         var file = await Updater.Download(u, null, default);
         Assert.Equal("MZ"u8.ToArray(), File.ReadAllBytes(file)[..2]);
+        var notExe = u with { Url = Config.PanelUrl + "/portal" };
+        Assert.Equal("Pobrany plik nie jest instalatorem Windows.",
+            (await Assert.ThrowsAsync<InvalidOperationException>(() => Updater.Download(notExe, null, default))).Message);
 
         Assert.False(Updater.Available(u with { VersionCode = Config.VersionCode }));
         Assert.False(Updater.Available(u with { Url = "" }));
