@@ -355,7 +355,7 @@ public class Server(string dataFile, int port)
         {
             if (System.IO.File.Exists(path)) return path;
             var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-            foreach (var a in new[] { "-y", "-loglevel", "error" }.Concat(args).Append(path + ".tmp")) psi.ArgumentList.Add(a);
+            foreach (var a in new[] { "-nostdin", "-y", "-loglevel", "error" }.Concat(args).Append(path + ".tmp")) psi.ArgumentList.Add(a);
             using var p = Process.Start(psi)!;
             var err = await p.StandardError.ReadToEndAsync();
             await p.WaitForExitAsync();

@@ -27,6 +27,8 @@ public class HomeTests : UiTest
         {
             T.Click(w.Current!, tile);
             Assert.IsType(page, w.Current);
+            // A page still loading would keep the catalogue's lock past this test.
+            await T.Until(() => T.All<ProgressBar>(w.Current!).All(b => !b.IsVisible));
             w.Back();
             Assert.IsType<HomePage>(w.Current);
         }
@@ -53,8 +55,9 @@ public class HomeTests : UiTest
             Assert.Equal([false, false, true, false, true, false],
                 [Prefs.Time24h, Prefs.AutoLockAdult, Prefs.HideLocked, Prefs.HwDecode, Prefs.LargeBuffer, Prefs.AutoplayNext]);
             Assert.Equal("1:05 PM", Fmt.Time(new DateTime(2026, 1, 1, 13, 5, 0)));
-            await Repo.LoadLive();
-            Assert.EndsWith("/live/demo/demo123/101.m3u8", Repo.Live[0].Url);
+            // The loaded lists are dropped; live URLs are built anew with the new format.
+            Assert.Empty(Repo.Live);
+            Assert.EndsWith("/live/demo/demo123/101.m3u8", (await Repo.Xtream!.LiveStreams())[0].Url);
         }
         finally
         {

@@ -126,7 +126,7 @@ public class ProviderTests : UiTest
         Assert.Equal([1, 2], eps.Items.Cast<ListBoxItem>().Select(i => ((Episode)i.Tag!).Number));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void M3u_reads_attributes_kinds_and_episode_numbers()
     {
         var m3u = """
@@ -161,7 +161,7 @@ public class ProviderTests : UiTest
         Assert.Equal("http://e/x.xml", plus.EpgUrl);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Xtream_client_rules()
     {
         var host = Config.PanelUrl;
