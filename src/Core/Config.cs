@@ -10,16 +10,11 @@ public static class Config
     public const string VersionName = "1.0.0";
     public const int VersionCode = 100;
 
+    private static string? _dataDir;
+
     /// <summary>Created on first use, so Prefs can write prefs.json there.</summary>
-    public static string DataDir
-    {
-        get
-        {
-            var d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObdaRix");
-            Directory.CreateDirectory(d);
-            return d;
-        }
-    }
+    public static string DataDir => _dataDir ??= Directory.CreateDirectory(
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObdaRix")).FullName;
 }
 
 /// <summary>Dziennik w pliku obok danych.</summary>
