@@ -41,7 +41,7 @@ public static class Repo
     public static void Reset()
     {
         _liveLoaded = _vodLoaded = _seriesLoaded = false;
-        _m3u = null; _xmltv = null; lock (EpgCache) EpgCache.Clear();
+        _m3u = null; _xmltv = null; _xmltvTask = null; lock (EpgCache) EpgCache.Clear();
         LiveCats = []; Live = []; VodCats = []; Vods = []; SeriesCats = []; SeriesList = [];
         if (Playlist is { IsXtream: false }) Xtream = XtreamClient.FromM3uUrl(Playlist.Url);
         else if (Playlist is not null) Xtream = new XtreamClient(Playlist.Url, Playlist.Username, Playlist.Password);
@@ -52,12 +52,14 @@ public static class Repo
     {
         if (_m3u is not null) return _m3u;
         var url = Playlist!.Url;
-        _m3u = await Task.Run(async () =>
+        var m = await Task.Run(async () =>
         {
             await using var s = await Http.Stream(url, ct);
             return M3uParser.Parse(s);
         }, ct);
-        return _m3u;
+        // Kept only if no other playlist was picked meanwhile.
+        if (Playlist?.Url == url) _m3u = m;
+        return m;
     }
 
     private static async Task ViaXtreamOrM3u(Func<XtreamClient, Task> fromApi, Func<Task> fromM3u)
@@ -82,6 +84,7 @@ public static class Repo
         {
             if (!_liveLoaded)
             {
+                var pl = Playlist;
                 await ViaXtreamOrM3u(async x =>
                 {
                     (LiveCats, Live) = (await x.LiveCategories(ct), await x.LiveStreams(ct));
@@ -90,7 +93,8 @@ public static class Repo
                     var m = await EnsureM3u(ct);
                     LiveCats = M3uCats(m.LiveCats, m.LiveOrder); Live = m.Live;
                 });
-                _liveLoaded = true;
+                // A list for a playlist that was left meanwhile is loaded again next time.
+                _liveLoaded = Playlist == pl;
             }
             return Live;
         }
@@ -104,6 +108,7 @@ public static class Repo
         {
             if (!_vodLoaded)
             {
+                var pl = Playlist;
                 await ViaXtreamOrM3u(async x =>
                 {
                     (VodCats, Vods) = (await x.VodCategories(ct), await x.VodStreams(ct));
@@ -112,7 +117,7 @@ public static class Repo
                     var m = await EnsureM3u(ct);
                     VodCats = M3uCats(m.VodCats, m.VodOrder); Vods = m.Vod;
                 });
-                _vodLoaded = true;
+                _vodLoaded = Playlist == pl;
             }
             return Vods;
         }
@@ -126,6 +131,7 @@ public static class Repo
         {
             if (!_seriesLoaded)
             {
+                var pl = Playlist;
                 await ViaXtreamOrM3u(async x =>
                 {
                     (SeriesCats, SeriesList) = (await x.SeriesCategories(ct), await x.Series(ct));
@@ -134,7 +140,7 @@ public static class Repo
                     var m = await EnsureM3u(ct);
                     SeriesCats = M3uCats(m.SeriesCats, m.SeriesOrder); SeriesList = m.Series;
                 });
-                _seriesLoaded = true;
+                _seriesLoaded = Playlist == pl;
             }
             return SeriesList;
         }
@@ -160,7 +166,7 @@ public static class Repo
     }
 
     private static Dictionary<string, List<Programme>>? _xmltv;
-    private static Task<Dictionary<string, List<Programme>>>? _xmltvTask; // parse in progress (started once)
+    private static Task<Dictionary<string, List<Programme>>?>? _xmltvTask; // parse for this playlist (started once)
 
     /// <summary>Programmes for a channel, cached for 15 minutes.</summary>
     public static async Task<List<Programme>> Epg(Channel ch, CancellationToken ct = default)
@@ -169,12 +175,14 @@ public static class Repo
             if (EpgCache.TryGetValue(ch.Id, out var hit) && DateTime.Now - hit.At < TimeSpan.FromMinutes(15))
                 return hit.Items;
         var list = new List<Programme>();
+        var pl = Playlist;
         // The Xtream API is asked only when no M3U was loaded; if it gives
         // nothing, the full XMLTV file is used.
         if (Xtream != null && Live.Count > 0 && _m3u == null)
             try { list = await Xtream.Epg(ch.Id, ct); } catch (OperationCanceledException) { throw; } catch { }
         if (list.Count == 0) list = await XmltvFor(ch, ct);
-        lock (EpgCache) EpgCache[ch.Id] = (DateTime.Now, list);
+        // A guide that arrives after another playlist was picked is not kept.
+        if (Playlist == pl) lock (EpgCache) EpgCache[ch.Id] = (DateTime.Now, list);
         return list;
     }
 
@@ -191,14 +199,17 @@ public static class Repo
             var wanted = Live.Select(c => c.EpgId).Where(s => s != "").ToHashSet();
             // Parse started in a background task (never cancelled) — so a
             // second caller for a different channel doesn't fetch XMLTV again,
-            // and if the first caller scrolled away the file is still ready.
-            _xmltvTask ??= Task.Run(async () =>
+            // and if the first caller scrolled away the file is still ready. Reset drops it;
+            // a failed download gives null, so a later call tries again.
+            var task = _xmltvTask ??= Task.Run(async () =>
             {
                 try { await using var s = await Http.Stream(url); return XmlTv.Parse(s, wanted); }
-                catch { return []; }
+                catch { return null; }
             });
-            _xmltv = await _xmltvTask.WaitAsync(ct);
-            _xmltvTask = null;
+            var res = await task.WaitAsync(ct);
+            if (task != _xmltvTask) return [];
+            if (res is null) { _xmltvTask = null; return []; }
+            _xmltv = res;
         }
         return _xmltv.GetValueOrDefault(ch.EpgId) ?? [];
     }

@@ -86,10 +86,10 @@ public static class XmlTv
     {
         if (string.IsNullOrWhiteSpace(s)) return default;
         s = s.Trim();
-        if (s.Length >= 20 && DateTimeOffset.TryParseExact(s[..14] + " " + s[15..].Trim(),
+        if (s.Length >= 19 && DateTimeOffset.TryParseExact(s[..14] + " " + s[14..].Trim(),
                 "yyyyMMddHHmmss zzz", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var a))
             return a.LocalDateTime;
-        var tz = s.Length > 15 ? s[15..].Trim() : "";
+        var tz = s.Length > 14 ? s[14..].Trim() : "";
         if (tz.Length == 5 && DateTime.TryParseExact(s[..14], "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var b)
             && int.TryParse(tz.AsSpan(1..3), out var hh) && int.TryParse(tz.AsSpan(3..5), out var mm))
         {

@@ -37,6 +37,25 @@ public class ProviderTests : UiTest
     }
 
     [AvaloniaFact]
+    public async Task Switching_playlist_drops_the_previous_lists_and_guide()
+    {
+        var list = await T.Select(2);
+        // The plain list is still loading when another playlist is picked.
+        var loading = Repo.LoadLive();
+        Repo.Select(Repo.Device!.Playlists[0]);
+        await loading;
+        Assert.Contains("/live/demo/demo123/", (await Repo.LoadLive())[0].Url);
+
+        Repo.Select(list);
+        await Repo.LoadLive();
+        // A caller that gave up leaves this playlist's guide download behind.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Repo.Epg(Repo.Live[0], new CancellationToken(true)));
+        Repo.Select(list with { Id = "9", EpgUrl = Config.PanelUrl + "/none.xml" });
+        await Repo.LoadLive();
+        Assert.Empty(await Repo.Epg(Repo.Live[0]));
+    }
+
+    [AvaloniaFact]
     public async Task Locked_category_opens_only_with_the_pin()
     {
         await T.Select(0);
