@@ -242,13 +242,13 @@ public class LivePage : Page
         // category and not the previous one.
         _top.Search.Text = "";
         var live = Repo.Live;
-        // Only "__all" leaves out channels from groups that are still locked.
+        // "__all", "__fav" and "__recent" leave out channels from groups that are still locked.
         var lockedIds = Repo.LiveCats.Where(x => Repo.IsLocked(Section.Live, x) && !_unlocked.Contains(x.Id)).Select(x=>x.Id).ToHashSet();
         IEnumerable<Channel> list = c.Id switch
         {
             "__all" => live.Where(x=>!lockedIds.Contains(x.CategoryId)),
-            "__fav" => live.Where(x => Repo.IsFavorite(Section.Live, x.Id)),
-            "__recent" => Repo.Recent(Section.Live).Select(id => live.FirstOrDefault(x => x.Id == id)).Where(x => x != null)!,
+            "__fav" => live.Where(x => Repo.IsFavorite(Section.Live, x.Id) && !lockedIds.Contains(x.CategoryId)),
+            "__recent" => Repo.Recent(Section.Live).Select(id => live.FirstOrDefault(x => x.Id == id)).Where(x => x != null && !lockedIds.Contains(x.CategoryId))!,
             _ => live.Where(x => x.CategoryId == c.Id),
         };
         SetChannels(list.ToList(), c.Id == "__fav" ? "Brak ulubionych kanałów.\nKliknij prawym przyciskiem na kanale, aby dodać." : "Brak kanałów w tej grupie.");

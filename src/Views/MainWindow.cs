@@ -24,6 +24,9 @@ public static class Player
     private static readonly object InitLock = new();
     private static LibVLC? _lib;
     private static MediaPlayer? _mp;
+    // Play and the queued Stop take turns; a Stop gives way to any Play that came after it.
+    private static readonly object PlayLock = new();
+    private static int _plays;
     public static string? InitError { get; private set; }
     /// <summary>First libVLC use initializes the engine. Touching this
     /// from the splash page keeps the first stream instant.</summary>
@@ -101,7 +104,7 @@ public static class Player
         // Applied on every play so a changed HwDecode preference takes effect without recreating
         // the engine.
         mp.EnableHardwareDecoding = Prefs.HwDecode;
-        mp.Play(media);
+        lock (PlayLock) { _plays++; mp.Play(media); }
         // VLC resets the volume at every Play() – re-assert it here so the
         // very first zap after app start also respects the saved level.
         mp.Volume = Prefs.Volume;
@@ -157,8 +160,9 @@ public static class Player
         var mp = _mp;
         if (mp is null) { return; }
         // Never stop() on the UI thread (it can block while the engine tears
-        // down). VLC finishes on a pool thread.
-        ThreadPool.QueueUserWorkItem(_ => { try { mp.Stop(); } catch {} });
+        // down). VLC finishes on a pool thread, unless a newer Play has started meanwhile.
+        var plays = _plays;
+        ThreadPool.QueueUserWorkItem(_ => { lock (PlayLock) { if (_plays == plays) try { mp.Stop(); } catch {} } });
     }
 
     /// <summary>Synchronous engine stop for teardown (window close). Call it

@@ -50,6 +50,8 @@ namespace ObdaRix.Views
         /// Pending timer that turns the typed digits into a channel choice.
         /// </summary>
         private IDisposable _numTimer;
+        /// <summary>Pending reconnect after a live stream ended or failed.</summary>
+        private IDisposable? _retryTimer;
         private bool _wasFull;
 
         // Kursor wykrywany globalnie (GetCursorPos) – zdarzenia myszy dochodzą tylko nad dzieckiem VideoView,
@@ -140,9 +142,11 @@ namespace ObdaRix.Views
                 UpdateMuteIcon();
             };
             // Tunnel handlers set _seeking before the slider handles the press, so Tick stops
-            // overwriting the value during a drag. The seek happens once, on release.
+            // overwriting the value during a drag. A drag seeks once, on release.
             _seek.AddHandler(PointerPressedEvent, (_, _) => _seeking = true, RoutingStrategies.Tunnel, false);
             _seek.AddHandler(PointerReleasedEvent, (_, _) => { _seeking = false; SeekToSlider(); }, RoutingStrategies.Tunnel, false);
+            // Keys that move the focused slider seek too, once the slider has taken them.
+            _seek.AddHandler(KeyDownEvent, (_, e) => { if (e.Key is Key.Left or Key.Right or Key.Up or Key.Down or Key.Home or Key.End) SeekToSlider(); }, RoutingStrategies.Bubble, true);
 
             // Pas sterowania -------------------------------------------------
             var leftRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
@@ -314,6 +318,8 @@ namespace ObdaRix.Views
             // length.
             SavePosition();
             _tick.Stop();
+            // Pending reconnects and channel numbers are dropped; OnShown starts the item again.
+            _retryTimer?.Dispose(); _numTimer?.Dispose(); _numBuf = "";
             if (Player.Mp is { } mp)
             {
                 mp.EndReached -= OnEnded;
@@ -398,7 +404,7 @@ namespace ObdaRix.Views
             if (_live)
             {
                 // Strumień TS potrafi się przerwać – kilka prób ponownego połączenia.
-                if (_retries++ < 5) { _status.Text = "Ponowne łączenie…"; DispatcherTimer.RunOnce(Start, TimeSpan.FromSeconds(2)); }
+                if (_retries++ < 5) { _status.Text = "Ponowne łączenie…"; _retryTimer = DispatcherTimer.RunOnce(Start, TimeSpan.FromSeconds(2)); }
                 else _status.Text = "Strumień został przerwany.";
                 return;
             }
@@ -414,7 +420,7 @@ namespace ObdaRix.Views
             if (_errorShown) return;
             // Errors use the same counter as end-of-stream reconnects. _errorShown stays false
             // during retries so later errors are still handled.
-            if (_live && _retries++ < 2) { _status.Text = "Ponowne łączenie…"; DispatcherTimer.RunOnce(Start, TimeSpan.FromSeconds(2)); return; }
+            if (_live && _retries++ < 2) { _status.Text = "Ponowne łączenie…"; _retryTimer = DispatcherTimer.RunOnce(Start, TimeSpan.FromSeconds(2)); return; }
             _errorShown = true;
             _status.Text = "Nie można odtworzyć tego materiału.\nSerwer nie odpowiada albo format nie jest obsługiwany.\n" + (_live ? "Spróbuj innego kanału albo zmień format strumienia w Ustawieniach." : "Spróbuj ponownie później.");
         });

@@ -51,7 +51,8 @@ public static class UpdateFlow
             await Task.Delay(800);
             Ui.Main.Close();
         }
-        catch (OperationCanceledException) { }
+        // A forced update closed before it finished ends the app, as a failed one does.
+        catch (OperationCanceledException) { if (u.Force && !manual) Ui.Main.Close(); }
         catch (Exception e)
         {
             win.Close();

@@ -157,9 +157,9 @@ public class VodPage : Page
         var items = c.Id switch
         {
             "__all" => all.Where(v => !locked.Contains(v.CategoryId)),
-            "__fav" => all.Where(v => Repo.IsFavorite(Sec, v.Id)),
-            "__recent" => Repo.Recent(Sec).Select(id => byId!.GetValueOrDefault(id)).Where(v => v != null)!,
-            "__continue" => ContinueIds().Select(id => byId!.GetValueOrDefault(id)).Where(v => v != null)!,
+            "__fav" => all.Where(v => Repo.IsFavorite(Sec, v.Id) && !locked.Contains(v.CategoryId)),
+            "__recent" => Repo.Recent(Sec).Select(id => byId!.GetValueOrDefault(id)).Where(v => v != null && !locked.Contains(v.CategoryId))!,
+            "__continue" => ContinueIds().Select(id => byId!.GetValueOrDefault(id)).Where(v => v != null && !locked.Contains(v.CategoryId))!,
             "__newest" => all.Where(v => !locked.Contains(v.CategoryId)).OrderByDescending(v => v.Added).Take(200),
             _ => all.Where(v => v.CategoryId == c.Id),
         };

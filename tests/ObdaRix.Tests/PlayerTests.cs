@@ -34,6 +34,24 @@ public class PlayerTests : UiTest
         Assert.Equal(live[2], PlayerPage.LastLiveChannel);
     }
 
+    [AvaloniaFact]
+    public async Task Closing_the_player_cancels_a_pending_reconnect()
+    {
+        await T.Select(0);
+        var ch = (await Repo.LoadLive())[0];
+        var w = await T.Window();
+        var page = new PlayerPage([new PlayItem(ch.Name, ch.Url, Section.Live, Channel: ch)], 0, true);
+        w.Push(page);
+        // Without a native window PlayIn gives up; the engine plays on its own, here a refused stream.
+        await Task.Delay(2000);
+        Player.Play(ch.Url.Replace("demo123", "wrong"));
+        var overlay = (Avalonia.LogicalTree.ILogical)((PtVideoView)page.Content!).Content!;
+        await T.Until(() => T.Texts(overlay).Contains("Ponowne łączenie…"));
+        w.Back();
+        await Task.Delay(2500);
+        Assert.Null(Player.CurrentUrl);
+    }
+
     [AvaloniaTheory]
     [InlineData(70_000, true)]
     [InlineData(100_000, false)]
