@@ -16,9 +16,7 @@ public enum Section
 {
     Live,
     Vod,
-    Series,
-    /// <summary>Movies are the same list as Vod.</summary>
-    Movies = Vod
+    Series
 }
 
 public record PlayItem(

@@ -62,7 +62,7 @@ namespace ObdaRix.Views
 
         // Prywatne okno nakładki VideoView – ukrywane razem z paskiem sterowania.
         private static readonly System.Reflection.FieldInfo FloatingField =
-            typeof(LibVLCSharp.Avalonia.VideoView).GetField("_floatingContent", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            typeof(VideoView).GetField("_floatingContent", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
         private bool _overlayHooked, _overlayShown = true, _menuOpen;
 
         private void SetOverlayWindow(bool show)
@@ -500,13 +500,13 @@ namespace ObdaRix.Views
         }
 
         private void ToggleMute() { if (Player.Mp is { } mp) mp.Mute = !mp.Mute; UpdateMuteIcon(); }
-        private void UpdateMuteIcon() => _muteBtn.Content = Ui.Icon((Player.Mp?.Mute ?? false) || _vol.Value == 0 ? "M16.5,12c0,-1.77 -1.02,-3.29 -2.5,-4.03v2.21l2.45,2.45c0.03,-0.2 0.05,-0.41 0.05,-0.63zM19,12c0,0.94 -0.2,1.82 -0.54,2.64l1.51,1.51C20.63,14.91 21,13.5 21,12c0,-4.28 -2.99,-7.86 -7,-8.77v2.06c2.89,0.86 5,3.540 5,6.71zM4.27,3L3,4.27 7.73,9H3v6h4l5,5v-6.73l4.25,4.25c-0.67,0.52 -1.42,0.93 -2.25,1.18v2.06c1.38,-0.31 2.63,-0.95 3.69,-1.81L19.73,21 21,19.73l-9,-9L4.27,3zM12,4L9.91,6.09 12,8.18V4z".Replace("3.540", "3.54") : "M3,9v6h4l5,5V4L7,9H3zM16.5,12c0,-1.77 -1.02,-3.29 -2.5,-4.03v8.05c1.48,-0.73 2.5,-2.25 2.5,-4.02zM14,3.23v2.06c2.89,0.86 5,3.54 5,6.71s-2.11,5.85 -5,6.71v2.06c4.01,-0.91 7,-4.49 7,-8.77s-2.99,-7.86 -7,-8.77z", 26);
+        private void UpdateMuteIcon() => _muteBtn.Content = Ui.Icon((Player.Mp?.Mute ?? false) || _vol.Value == 0 ? "M16.5,12c0,-1.77 -1.02,-3.29 -2.5,-4.03v2.21l2.45,2.45c0.03,-0.2 0.05,-0.41 0.05,-0.63zM19,12c0,0.94 -0.2,1.82 -0.54,2.64l1.51,1.51C20.63,14.91 21,13.5 21,12c0,-4.28 -2.99,-7.86 -7,-8.77v2.06c2.89,0.86 5,3.54 5,6.71zM4.27,3L3,4.27 7.73,9H3v6h4l5,5v-6.73l4.25,4.25c-0.67,0.52 -1.42,0.93 -2.25,1.18v2.06c1.38,-0.31 2.63,-0.95 3.69,-1.81L19.73,21 21,19.73l-9,-9L4.27,3zM12,4L9.91,6.09 12,8.18V4z" : "M3,9v6h4l5,5V4L7,9H3zM16.5,12c0,-1.77 -1.02,-3.29 -2.5,-4.03v8.05c1.48,-0.73 2.5,-2.25 2.5,-4.02zM14,3.23v2.06c2.89,0.86 5,3.54 5,6.71s-2.11,5.85 -5,6.71v2.06c4.01,-0.91 7,-4.49 7,-8.77s-2.99,-7.86 -7,-8.77z", 26);
 
         private void ChangeVolume(int delta)
         {
             // The range matches the slider. Setting Value runs the slider handler, which stores
             // the preference and applies it to VLC.
-            _vol.Value = Math.Clamp(_vol.Value + delta, 0, 150);
+            _vol.Value = Math.Clamp(_vol.Value + delta, _vol.Minimum, _vol.Maximum);
             Ui.Toast($"Głośność: {(int)_vol.Value}%");
         }
 
@@ -538,9 +538,8 @@ namespace ObdaRix.Views
         {
             var it = Item;
             if (it.Channel is { } ch) return (Section.Live, ch.Id);
-            // Episodes are stored under Series and other VOD items under Movies, both by the Vod
-            // id.
-            if (it.Vod is { } v) return (it.Episode != null ? Section.Series : Section.Movies, v.Id);
+            // Episodes are stored under Series and other VOD items under Vod, both by the Vod id.
+            if (it.Vod is { } v) return (it.Episode != null ? Section.Series : Section.Vod, v.Id);
             return null;
         }
 
@@ -580,7 +579,7 @@ namespace ObdaRix.Views
 
         private async Task AspectMenu()
         {
-            _menuOpen = true; var sel = await Ui.Choose("Format obrazu", Player.AspectModes.Select(a => a.Item1).ToList(), _aspect);
+            _menuOpen = true; var sel = await Ui.Choose("Format obrazu", Player.AspectModes.Select(a => a.Label).ToList(), _aspect);
             _menuOpen = false;
             Activity();
             if (sel < 0) return;
