@@ -151,7 +151,7 @@ public static class Repo
     {
         if (Xtream != null)
             try { return await Xtream.VodInfo(v.Id); } catch { /* fall back to the list's plot */ }
-        return new VodInfo(v.Plot, "", "", "", "", "", "", "", "", null);
+        return new VodInfo(v.Plot);
     }
 
     public static async Task<VodInfo> SeriesInfo(Vod v)
@@ -162,7 +162,7 @@ public static class Repo
         var eps = m3u.Episodes.GetValueOrDefault(v.Id) ?? [];
         var seasons = new SortedDictionary<int, List<Episode>>(
             eps.GroupBy(e => e.Season).ToDictionary(g => g.Key, g => g.OrderBy(e => e.Number).ToList()));
-        return new VodInfo(v.Plot, "", "", "", "", "", "", "", "", seasons);
+        return new VodInfo(v.Plot, Seasons: seasons);
     }
 
     private static Dictionary<string, List<Programme>>? _xmltv;

@@ -26,7 +26,7 @@ public static class XmlTv
             if (ch is not null)
             {
                 if (!res.TryGetValue(ch, out var list)) res[ch] = list = [];
-                list.Add(new Programme(title, desc, start, end, false));
+                list.Add(new Programme(title, desc, start, end));
             }
             ch = null;
         }

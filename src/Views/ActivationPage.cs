@@ -43,7 +43,7 @@ public class ActivationPage : Page, IBrandAware
         _key = Ui.Txt("------", 34, FontWeight.Bold, Ui.Red);
         _status = Ui.Txt("Łączenie z panelem…", 17, FontWeight.Normal, Brushes.LightGray, wrap: true);
         _extra = Ui.Txt("", 15, FontWeight.Normal, Ui.Yellow, wrap: true);
-        _info = Ui.Txt("", 16, FontWeight.Normal, null, wrap: true); _info.IsVisible = false;
+        _info = Ui.Txt("", 16, wrap: true); _info.IsVisible = false;
 
         var info = new StackPanel { Spacing = 6 };
         info.Children.Add(Ui.Txt(accountMode ? "Konto" : "Aktywacja urządzenia", 26, FontWeight.Bold));

@@ -11,7 +11,7 @@ namespace ObdaRix.Views
         readonly Channel _ch;
         readonly ListBox _days = new(); readonly ListBox _progs = new();
         readonly ProgressBar _progress = Ui.Spinner();
-        readonly TextBlock _empty = Ui.Txt("", 18, weight: FontWeight.Normal, color: Ui.Grey);
+        readonly TextBlock _empty = Ui.Txt("", 18, color: Ui.Grey);
         List<Programme> _all = new();
 
         public CatchupPage(Channel ch)

@@ -34,8 +34,8 @@ public class HomePage : ButtonPage, IBrandAware
         foreach (var n in d?.Notices ?? [])
             news.Children.Add(Ui.Panel(new StackPanel { Spacing = 4, Children =
             {
-                Ui.Txt(n.Title, 18, FontWeight.Bold, null, true),
-                Ui.Txt(n.Body, 15, FontWeight.Normal, null, true),
+                Ui.Txt(n.Title, 18, FontWeight.Bold, wrap: true),
+                Ui.Txt(n.Body, 15, wrap: true),
                 Ui.Txt(n.CreatedAt, 13, FontWeight.Normal, Ui.Grey),
             }}, 12));
 

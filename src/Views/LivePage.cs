@@ -308,7 +308,7 @@ public class LivePage : Page
         {
             _video.IsVisible = true;
             _placeholder.IsVisible = false;
-            Player.PlayIn(_video, c.Url, 0);
+            Player.PlayIn(_video, c.Url);
         }
         ShowInfo(c);
         UpdateButtons();

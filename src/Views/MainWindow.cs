@@ -365,7 +365,7 @@ public class MainWindow : Window
         // The root page is never popped. Back on it asks to exit instead.
         if (_stack.Count <= 1)
         {
-            if (await Ui.Confirm("Wyjście", "Zamknąć ObdaRix?", "Tak", "Nie")) { Close(); }
+            if (await Ui.Confirm("Wyjście", "Zamknąć ObdaRix?")) { Close(); }
             return;
         }
         _stack.Pop().OnHidden();

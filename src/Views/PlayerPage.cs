@@ -120,7 +120,7 @@ namespace ObdaRix.Views
             _sub = Ui.Txt("", 15, FontWeight.Normal, Ui.Grey);
             _pos = Ui.Txt("00:00", 15);
             _dur = Ui.Txt("00:00", 15);
-            _status = Ui.Txt("", 20, FontWeight.Normal, null, true);
+            _status = Ui.Txt("", 20, wrap: true);
             _epgNow = Ui.Txt("", 15, FontWeight.Normal, Ui.Yellow);
             _clock = Ui.Txt("", 18);
 

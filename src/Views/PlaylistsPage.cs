@@ -16,15 +16,15 @@ public class PlaylistsPage : Page {
 		// of the list.
 		var playlists = Repo.Device?.Playlists ?? [];
 		foreach (var p in playlists) {
-			var sub = Ui.Txt(p.IsXtream ? "Xtream" : "M3U", 14, FontWeight.Normal, Ui.Grey, false);
+			var sub = Ui.Txt(p.IsXtream ? "Xtream" : "M3U", 14, FontWeight.Normal, Ui.Grey);
 			var row = new Grid { ColumnDefinitions = new("Auto,*,Auto"), Margin = new(6, 8) };
 			row.Children.Add(Ui.Icon("M3,13h2v-2H3v2zM3,17h2v-2H3v2zM3,9h2V7H3v2zM7,13h14v-2H7v2zM7,17h14v-2H7v2zM7,7v2h14V7H7z", 26)
 				.Also(i => i.Margin = new(0, 0, 16, 0)));
 			row.Children.Add(new StackPanel {
-				Children = { Ui.Txt(p.Name, 20, FontWeight.Normal, null, false).Also(t => t.Classes.Add("main")), sub }
+				Children = { Ui.Txt(p.Name, 20).Also(t => t.Classes.Add("main")), sub }
 			}.Also(s => Grid.SetColumn(s, 1)));
 			if (p.Id == Repo.Playlist?.Id)
-				row.Children.Add(Ui.Txt("bieżąca", 14, FontWeight.Normal, Ui.Yellow, false).Also(t => { Grid.SetColumn(t, 2); t.VerticalAlignment = VerticalAlignment.Center; }));
+				row.Children.Add(Ui.Txt("bieżąca", 14, FontWeight.Normal, Ui.Yellow).Also(t => { Grid.SetColumn(t, 2); t.VerticalAlignment = VerticalAlignment.Center; }));
 			_list.Items.Add(new ListBoxItem { Content = row, Tag = p });
 			// fill expiry in background
 			_ = Task.Run(async () => {
@@ -43,9 +43,9 @@ public class PlaylistsPage : Page {
 		_list.SelectedIndex = Math.Max(0, idx);
 
 		var dock = new DockPanel { Margin = new(40) };
-		dock.Children.Add(Ui.Txt("Wybierz playlistę", 30, FontWeight.Bold, null, false).Also(t => { DockPanel.SetDock(t, Dock.Top); t.HorizontalAlignment = HorizontalAlignment.Center; t.Margin = new(0, 0, 0, 24); }));
+		dock.Children.Add(Ui.Txt("Wybierz playlistę", 30, FontWeight.Bold).Also(t => { DockPanel.SetDock(t, Dock.Top); t.HorizontalAlignment = HorizontalAlignment.Center; t.Margin = new(0, 0, 0, 24); }));
 		dock.Children.Add(playlists.Count == 0
-			? Ui.Txt("Brak playlist. Dodaj playlistę w portalu (zeskanuj kod QR na ekranie Konto).", 18, FontWeight.Normal, null, true).Also(t => t.HorizontalAlignment = HorizontalAlignment.Center)
+			? Ui.Txt("Brak playlist. Dodaj playlistę w portalu (zeskanuj kod QR na ekranie Konto).", 18, wrap: true).Also(t => t.HorizontalAlignment = HorizontalAlignment.Center)
 			: _list);
 		Content = dock;
 	}

@@ -26,7 +26,7 @@ public class VodPage : Page
     private readonly ItemsControl _grid = new();
     private readonly ScrollViewer _scroll;
     private readonly ProgressBar _progress = Ui.Spinner();
-    private readonly TextBlock _empty = Ui.Txt("", 18, weight: FontWeight.Normal, color: Ui.Grey);
+    private readonly TextBlock _empty = Ui.Txt("", 18, color: Ui.Grey);
     private readonly HashSet<string> _unlocked = new();
     /// <summary>
     /// Static, so the last opened category per section survives new page instances.
@@ -85,7 +85,7 @@ public class VodPage : Page
         _empty.Text = _series ? "Wczytywanie seriali…" : "Wczytywanie filmów…";
         try
         {
-            if (_series) await Repo.LoadSeries(default); else await Repo.LoadVod(default); _empty.Text = "";
+            if (_series) await Repo.LoadSeries(); else await Repo.LoadVod(); _empty.Text = "";
             BuildCats();
             string start = LastCat.GetValueOrDefault(_series) ?? "__all";
             // If the remembered category is gone, FindIndex returns -1, and this falls back to the
@@ -118,7 +118,7 @@ public class VodPage : Page
         cats.Add(new Category("__newest", "Najnowsze") { Count = Math.Min(200, all.Count) });
         foreach (var c in Repo.Categories(Sec))
         {
-            c.Count = counts.GetValueOrDefault(c.Id, 0);
+            c.Count = counts.GetValueOrDefault(c.Id);
             // Categories with no items are not listed.
             if (c.Count == 0) continue;
             if (Prefs.HideLocked && Repo.IsLocked(Sec, c) && !_unlocked.Contains(c.Id)) continue;
