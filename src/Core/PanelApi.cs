@@ -20,7 +20,7 @@ namespace ObdaRix.Core
                 ["mac"] = DeviceId.Mac,
                 ["secret"] = DeviceId.Secret,
                 ["model"] = DeviceId.Model,
-                ["android"] = System.Environment.OSVersion.VersionString,
+                ["android"] = Environment.OSVersion.VersionString,
                 ["platform"] = "windows",
                 ["app_version"] = Config.VersionName + " (Windows)",
                 ["version_code"] = Config.VersionCode.ToString()
@@ -79,7 +79,7 @@ namespace ObdaRix.Core
             using var doc = JsonDocument.Parse(body);
             var root = doc.RootElement;
             // A missing or false "ok" throws, using the panel's "error" text when present.
-            if (!root.B("ok")) throw new System.InvalidOperationException(root.S("error", "Błąd panelu"));
+            if (!root.B("ok")) throw new InvalidOperationException(root.S("error", "Błąd panelu"));
             // LatestUpdate is overwritten on every parse, including by Cached(), so loading the
             // stored body also resets the update offer.
             if (root.TryGetProperty("update", out var u) && u.ValueKind == JsonValueKind.Object)
@@ -115,7 +115,7 @@ namespace ObdaRix.Core
             if (u.VersionCode <= 0) return null;
             // The query string is dropped before the extension check, so "setup.exe?t=1" passes.
             var path = u.Url.Split('?')[0];
-            return path.EndsWith(".exe", System.StringComparison.OrdinalIgnoreCase) ? u : null;
+            return path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? u : null;
         }
 
         private static DateTime? ParseDate(string s)

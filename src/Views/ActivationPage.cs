@@ -60,7 +60,7 @@ public class ActivationPage : Page, IBrandAware
 
         var qrBox = new StackPanel { Spacing = 10, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
         qrBox.Children.Add(new Border { Background = Brushes.White, Padding = new Thickness(10), CornerRadius = new CornerRadius(4), Child = _qr, HorizontalAlignment = HorizontalAlignment.Center });
-        qrBox.Children.Add(Ext.Also<TextBlock>(Ui.Txt("Zeskanuj, aby dodać playlistę", 15, FontWeight.Normal, Ui.Grey), t => t.HorizontalAlignment = HorizontalAlignment.Center));
+        qrBox.Children.Add(Ui.Txt("Zeskanuj, aby dodać playlistę", 15, FontWeight.Normal, Ui.Grey).Also(t => t.HorizontalAlignment = HorizontalAlignment.Center));
 
         _continue = Ui.Btn("Przejdź dalej", () => { if (Repo.Device is { } d) Forward(d, force: true); });
         _refresh = Ui.Btn("Odśwież", () => _ = SyncNow(true));
@@ -69,7 +69,7 @@ public class ActivationPage : Page, IBrandAware
 
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("3*,40,2*"), MaxWidth = 1100, Margin = new Thickness(40, 0) };
         row.Children.Add(Ui.Panel(info));
-        row.Children.Add(Ext.Also(qrBox, q => Grid.SetColumn(q, 2)));
+        row.Children.Add(qrBox.Also(q => Grid.SetColumn(q, 2)));
         _progress = Ui.Spinner();
         var btnRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14, HorizontalAlignment = HorizontalAlignment.Center };
         btnRow.Children.Add(_continue);
@@ -78,9 +78,9 @@ public class ActivationPage : Page, IBrandAware
 
         var grid = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto,Auto"), Margin = new Thickness(0, 30) };
         grid.Children.Add(_logo);
-        grid.Children.Add(Ext.Also(row, m => { Grid.SetRow(m, 1); m.VerticalAlignment = VerticalAlignment.Center; }));
-        grid.Children.Add(Ext.Also(_progress, p => { Grid.SetRow(p, 2); p.Margin = new Thickness(0, 0, 0, 14); }));
-        grid.Children.Add(Ext.Also(btnRow, s => Grid.SetRow(s, 3)));
+        grid.Children.Add(row.Also(m => { Grid.SetRow(m, 1); m.VerticalAlignment = VerticalAlignment.Center; }));
+        grid.Children.Add(_progress.Also(p => { Grid.SetRow(p, 2); p.Margin = new Thickness(0, 0, 0, 14); }));
+        grid.Children.Add(btnRow.Also(s => Grid.SetRow(s, 3)));
         Content = grid;
         // Cached data fills the key, status and QR before the first sync returns, so they appear
         // even when the panel is unreachable.
@@ -134,7 +134,7 @@ public class ActivationPage : Page, IBrandAware
 
     private void Show(DeviceInfo? d)
     {
-        _key.Text = (d is not { Key.Length: > 0 } ? null : d.Key) ?? "------";
+        _key.Text = d is { Key.Length: > 0 } ? d.Key : "------";
         (_status.Text, _status.Foreground) = d?.Status switch
         {
             "active" => ("Status: aktywne" + (d.ExpiresAt.HasValue ? $" (do {Fmt.Date(d.ExpiresAt.Value)})" : ""), Ui.Green),

@@ -24,7 +24,7 @@ namespace ObdaRix.Views
                 {
                     // SelectedIndex is -1 when nothing is selected; clamping to 0 moves focus to
                     // the first row.
-                    _progs.ContainerFromIndex(Math.Max(0, _progs.SelectedIndex))?.Focus(Avalonia.Input.NavigationMethod.Directional);
+                    _progs.ContainerFromIndex(Math.Max(0, _progs.SelectedIndex))?.Focus(NavigationMethod.Directional);
                     e.Handled = true;
                 } };
 
@@ -41,7 +41,7 @@ namespace ObdaRix.Views
             _empty.TextAlignment = TextAlignment.Center;
             Grid.SetColumn(right, 1); grid.Children.Add(right);
             var outer = new DockPanel { Margin = new(30, 20) };
-            outer.Children.Add(head.Also(h => DockPanel.SetDock(h, Avalonia.Controls.Dock.Top)));
+            outer.Children.Add(head.Also(h => DockPanel.SetDock(h, Dock.Top)));
             outer.Children.Add(grid);
             Content = outer;
             _ = Load();
@@ -72,7 +72,7 @@ namespace ObdaRix.Views
             _days.SelectedIndex = 0;
             // Posted at Loaded priority because the programme containers are created only after
             // layout. Focusing right after setting SelectedIndex would find no container.
-            Dispatcher.UIThread.Post(() => _progs.ContainerFromIndex(Math.Max(0, _progs.SelectedIndex))?.Focus(Avalonia.Input.NavigationMethod.Directional), DispatcherPriority.Loaded);
+            Dispatcher.UIThread.Post(() => _progs.ContainerFromIndex(Math.Max(0, _progs.SelectedIndex))?.Focus(NavigationMethod.Directional), DispatcherPriority.Loaded);
         }
 
         void ShowDay()
@@ -106,14 +106,14 @@ namespace ObdaRix.Views
         void Play()
         {
             // Without an Xtream client nothing plays, live programmes included.
-            if ((_progs.SelectedItem as ListBoxItem)?.Tag is not Programme p || Repo.Xtream is not { } clientObj) return;
+            if ((_progs.SelectedItem as ListBoxItem)?.Tag is not Programme p || Repo.Xtream is not { } xtream) return;
             var now = DateTime.Now;
             if (p.Start > now) { Ui.Toast("Ta audycja jeszcze się nie zaczęła"); return; }
             string url, title;
             // A programme on air plays the channel's live stream. Only finished ones use the
             // time-shift URL.
             if (p.IsNow(now)) { url = _ch.Url; title = _ch.Name; }
-            else { url = clientObj.TimeshiftUrl(_ch, p); title = _ch.Name + " – " + p.Title; }
+            else { url = xtream.TimeshiftUrl(_ch, p); title = _ch.Name + " – " + p.Title; }
             Ui.Main.Push(new PlayerPage(new() { new PlayItem(title, url, Section.Live, Subtitle: $"{p.Start:dd.MM} {Fmt.Time(p.Start)} – {Fmt.Time(p.End)}") }, 0, p.IsNow(now)));
         }
     }

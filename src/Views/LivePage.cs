@@ -68,23 +68,23 @@ public class LivePage : Page
         {
             Items =
             {
-                Ext.Also(new MenuItem { Header = "Dodaj / usuń z ulubionych" }, m => m.Click += (_, _) => ToggleFav(_chans.SelectedItem as Channel)),
-                Ext.Also(new MenuItem { Header = "Archiwum" }, m => m.Click += (_, _) => OpenCatchup(_chans.SelectedItem as Channel)),
+                new MenuItem { Header = "Dodaj / usuń z ulubionych" }.Also(m => m.Click += (_, _) => ToggleFav(_chans.SelectedItem as Channel)),
+                new MenuItem { Header = "Archiwum" }.Also(m => m.Click += (_, _) => OpenCatchup(_chans.SelectedItem as Channel)),
             }
         };
         _cats.ContextMenu = new ContextMenu
         {
             Items =
             {
-                Ext.Also(new MenuItem { Header = "Zablokuj / odblokuj kategorię (PIN)" }, m => m.Click += async (_, _) => await ToggleLock())
+                new MenuItem { Header = "Zablokuj / odblokuj kategorię (PIN)" }.Also(m => m.Click += async (_, _) => await ToggleLock())
             }
         };
 
         // Player.Mp is null if VLC failed to start; Preview checks for this and shows InitError
         // instead.
         _video.MediaPlayer = Player.Mp;
-        _placeholder = Ext.Also(Ui.Icon("M21,3H3c-1.1,0 -2,0.9 -2,2v12c0,1.1 0.9,2 2,2h5v2h8v-2h5c1.1,0 1.99,-0.9 1.99,-2L23,5c0,-1.1 -0.9,-2 -2,-2zM21,17H3V5h18v12z",
-            90, new SolidColorBrush(Color.Parse("#55FFFFFF"))),
+        _placeholder = Ui.Icon("M21,3H3c-1.1,0 -2,0.9 -2,2v12c0,1.1 0.9,2 2,2h5v2h8v-2h5c1.1,0 1.99,-0.9 1.99,-2L23,5c0,-1.1 -0.9,-2 -2,-2zM21,17H3V5h18v12z",
+            90, new SolidColorBrush(Color.Parse("#55FFFFFF"))).Also(
             p => { p.HorizontalAlignment = HorizontalAlignment.Center; p.VerticalAlignment = VerticalAlignment.Center; });
 
         _videoBox = new Border
@@ -109,9 +109,9 @@ public class LivePage : Page
             ColumnDefinitions = new("*,8,*,8,*"),
             Children =
             {
-                Ext.Also(_archBtn, b => b.HorizontalAlignment = HorizontalAlignment.Stretch),
-                Ext.Also(_favBtn, b => { Grid.SetColumn(b, 2); b.HorizontalAlignment = HorizontalAlignment.Stretch; }),
-                Ext.Also(fsBtn, b => { Grid.SetColumn(b, 4); b.HorizontalAlignment = HorizontalAlignment.Stretch; }),
+                _archBtn.Also(b => b.HorizontalAlignment = HorizontalAlignment.Stretch),
+                _favBtn.Also(b => { Grid.SetColumn(b, 2); b.HorizontalAlignment = HorizontalAlignment.Stretch; }),
+                fsBtn.Also(b => { Grid.SetColumn(b, 4); b.HorizontalAlignment = HorizontalAlignment.Stretch; }),
             }
         };
         // The Viewbox with a 16x9 border gives the grid a 16:9 shape. The height is also set from
@@ -124,12 +124,12 @@ public class LivePage : Page
             Margin = new Thickness(6, 0, 0, 0),
             Children =
             {
-                Ext.Also(new Panel { Children = { videoGrid } },
+                new Panel { Children = { videoGrid } }.Also(
                     p => p.SizeChanged += (_, e) => _videoBox.Height = e.NewSize.Width * 9.0 / 16.0),
-                Ext.Also(_chTitle, t => { Grid.SetRow(t, 1); t.Margin = new Thickness(4, 10, 0, 4); }),
-                Ext.Also(new ScrollViewer { Content = new StackPanel { Spacing = 6, Children = { _epg, _nowDesc } } },
+                _chTitle.Also(t => { Grid.SetRow(t, 1); t.Margin = new Thickness(4, 10, 0, 4); }),
+                new ScrollViewer { Content = new StackPanel { Spacing = 6, Children = { _epg, _nowDesc } } }.Also(
                     s => { Grid.SetRow(s, 2); s.Margin = new Thickness(4, 0, 0, 8); }),
-                Ext.Also(btnRow, b => Grid.SetRow(b, 3)),
+                btnRow.Also(b => Grid.SetRow(b, 3)),
             }
         };
         var body = new Grid
@@ -139,18 +139,18 @@ public class LivePage : Page
             Children =
             {
                 _cats,
-                Ext.Also(new Grid { Margin = new Thickness(8, 0), Children =
+                new Grid { Margin = new Thickness(8, 0), Children =
                 {
                     _chans,
-                    Ext.Also(_empty, t => { t.HorizontalAlignment = HorizontalAlignment.Center; t.VerticalAlignment = VerticalAlignment.Center; t.TextAlignment = TextAlignment.Center; }),
+                    _empty.Also(t => { t.HorizontalAlignment = HorizontalAlignment.Center; t.VerticalAlignment = VerticalAlignment.Center; t.TextAlignment = TextAlignment.Center; }),
                     _progress,
-                } }, g => Grid.SetColumn(g, 1)),
-                Ext.Also(info, g => Grid.SetColumn(g, 2)),
+                } }.Also(g => Grid.SetColumn(g, 1)),
+                info.Also(g => Grid.SetColumn(g, 2)),
             }
         };
 
         _top.SearchChanged += Search;
-        Content = new DockPanel { Children = { Ext.Also(_top, t => DockPanel.SetDock(t, Dock.Top)), body } };
+        Content = new DockPanel { Children = { _top.Also(t => DockPanel.SetDock(t, Dock.Top)), body } };
 
         UpdateButtons();
         _ = Load();
@@ -345,7 +345,7 @@ public class LivePage : Page
                         Children =
                         {
                             Ui.Txt(Fmt.Time(p.Start) + " – " + Fmt.Time(p.End), 15, color: cur ? Ui.Yellow : Brushes.White),
-                            Ext.Also(Ui.Txt(p.Title, 15, color: cur ? Ui.Yellow : Brushes.White), t => Grid.SetColumn(t, 1)),
+                            Ui.Txt(p.Title, 15, color: cur ? Ui.Yellow : Brushes.White).Also(t => Grid.SetColumn(t, 1)),
                         }
                     };
                     _epg.Children.Add(row);

@@ -153,8 +153,8 @@ namespace ObdaRix.Views
             if (_live)
             {
                 // Strzałki zmiany kanału
-                leftRow.Children.Add(Ext.Also(Ui.IconBtn("M20,11H7.83l5.59,-5.59L12,4l-8,8 8,8 1.41,-1.41L7.83,13H20v-2z", () => Zap(-1), "Poprzedni kanał (↑ / PgUp)"), b => b.RenderTransform = new RotateTransform(90)));
-                leftRow.Children.Add(Ext.Also(Ui.IconBtn("M20,11H7.83l5.59,-5.59L12,4l-8,8 8,8 1.41,-1.41L7.83,13H20v-2z", () => Zap(1), "Następny kanał (↓ / PgDn)"), b => b.RenderTransform = new RotateTransform(-90)));
+                leftRow.Children.Add(Ui.IconBtn("M20,11H7.83l5.59,-5.59L12,4l-8,8 8,8 1.41,-1.41L7.83,13H20v-2z", () => Zap(-1), "Poprzedni kanał (↑ / PgUp)").Also(b => b.RenderTransform = new RotateTransform(90)));
+                leftRow.Children.Add(Ui.IconBtn("M20,11H7.83l5.59,-5.59L12,4l-8,8 8,8 1.41,-1.41L7.83,13H20v-2z", () => Zap(1), "Następny kanał (↓ / PgDn)").Also(b => b.RenderTransform = new RotateTransform(-90)));
             }
             else
             {
@@ -177,13 +177,13 @@ namespace ObdaRix.Views
 
             // Pasek dolny -----------------------------------------------------
             var timeGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), IsVisible = !_live };
-            timeGrid.Children.Add(Ext.Also(_pos, t => { t.VerticalAlignment = VerticalAlignment.Center; t.Margin = new Thickness(0, 0, 12, 0); }));
-            timeGrid.Children.Add(Ext.Also(_seek, s => Grid.SetColumn(s, 1)));
-            timeGrid.Children.Add(Ext.Also(_dur, t => { Grid.SetColumn(t, 2); t.VerticalAlignment = VerticalAlignment.Center; t.Margin = new Thickness(12, 0, 0, 0); }));
+            timeGrid.Children.Add(_pos.Also(t => { t.VerticalAlignment = VerticalAlignment.Center; t.Margin = new Thickness(0, 0, 12, 0); }));
+            timeGrid.Children.Add(_seek.Also(s => Grid.SetColumn(s, 1)));
+            timeGrid.Children.Add(_dur.Also(t => { Grid.SetColumn(t, 2); t.VerticalAlignment = VerticalAlignment.Center; t.Margin = new Thickness(12, 0, 0, 0); }));
 
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
             row.Children.Add(leftRow);
-            row.Children.Add(Ext.Also(rightRow, r => Grid.SetColumn(r, 2)));
+            row.Children.Add(rightRow.Also(r => Grid.SetColumn(r, 2)));
 
             _bar = new Border
             {

@@ -213,7 +213,7 @@ public static class Ui
     }
 
     /// <summary>Wybierz jedną pozycję z listy (modal pilotem).</summary>
-    public static async Task<int> Choose(string title, System.Collections.Generic.IList<string> options, int selected = -1)
+    public static async Task<int> Choose(string title, IList<string> options, int selected = -1)
     {
         // -1 means the list was cancelled, either with "Anuluj" or Escape.
         int res = -1; Window w = null!;

@@ -53,12 +53,12 @@ public class VodPage : Page
             if (e.Key == Key.Enter && _cats.SelectedItem is Category c) { _ = Open(c); e.Handled = true; }
             if (e.Key == Key.Right) { FocusPoster(0, 0); e.Handled = true; }
         };
-        _cats.ContextMenu = new ContextMenu { Items = { Ext.Also(new MenuItem { Header = "Zablokuj / odblokuj kategorię (PIN)" },
+        _cats.ContextMenu = new ContextMenu { Items = { new MenuItem { Header = "Zablokuj / odblokuj kategorię (PIN)" }.Also(
             m => m.Click += async (_, _) => await ToggleLock()) } };
 
         _grid.ItemsPanel = new FuncTemplate<Panel>(() => new VirtualizingStackPanel());
         _grid.ItemTemplate = new FuncDataTemplate<PosterRow>((_, _) => new PosterRowView(this));
-        _scroll = new ScrollViewer { Content = _grid, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
+        _scroll = new ScrollViewer { Content = _grid, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
         _scroll.SizeChanged += (_, e) =>
         { int c = Math.Max(2, (int)((e.NewSize.Width - 10) / 178)); if (c != _cols) { _cols = c; Rebuild(); } };
 
@@ -74,12 +74,11 @@ public class VodPage : Page
         body.Children.Add(right);
 
         _top.SearchChanged += Search;
-        var outer = new DockPanel { Children = { Ext.Also(_top, t => DockPanel.SetDock(t, Dock.Top)), body } };
-        Content = outer;
+        Content = new DockPanel { Children = { _top.Also(t => DockPanel.SetDock(t, Dock.Top)), body } };
         _ = Load();
     }
 
-    private async System.Threading.Tasks.Task Load()
+    private async Task Load()
     {
         _progress.IsVisible = true;
         _empty.Text = _series ? "Wczytywanie seriali…" : "Wczytywanie filmów…";
@@ -135,7 +134,7 @@ public class VodPage : Page
     private HashSet<string> LockedIds() => Repo.Categories(Sec)
         .Where(x => Repo.IsLocked(Sec, x) && !_unlocked.Contains(x.Id)).Select(x => x.Id).ToHashSet();
 
-    private async System.Threading.Tasks.Task Open(Category c, bool askPin = true)
+    private async Task Open(Category c, bool askPin = true)
     {
         if (Repo.IsLocked(Sec, c) && !_unlocked.Contains(c.Id))
         {
@@ -248,7 +247,7 @@ public class VodPage : Page
 
     private void OpenItem(Vod v) => Ui.Main.Push(new DetailPage(v, _series));
 
-    private async System.Threading.Tasks.Task ToggleLock()
+    private async Task ToggleLock()
     {
         // Pseudo categories, whose ids start with "__", cannot be locked.
         if (_cats.SelectedItem is not Category c || c.Id.StartsWith("__")) return;
